@@ -27,7 +27,7 @@ namespace Valnonex.BizLogic.Common
         /// <param name="productID">The product ID as defined in WiX/MSI.</param>
         public bool IsProductInstalled(string productID)
         {
-            return (int)this._installer.ProductState[productID] >= (int)ProductInstallState.INSTALLSTATE_SOURCE;
+            return (int)this._installer[productID] >= (int)ProductInstallState.INSTALLSTATE_SOURCE;
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace Valnonex.BizLogic.Common
         {
             int actualMajorVersion;
             if (!this.IsProductInstalled(productID)) return false;
-            if (!int.TryParse(this._installer.ProductInfo[productID, _propertyVersionMajor], out actualMajorVersion)) return false;
+            if (!int.TryParse(this._installer.get_ProductInfo(productID, _propertyVersionMajor), out actualMajorVersion)) return false;
             if (actualMajorVersion < minimalMajorVersion) return false;
 
             return true;
@@ -56,8 +56,8 @@ namespace Valnonex.BizLogic.Common
             int actualMajorVersion;
             int actualMinorVersion;
             if (!this.IsProductInstalled(productID)) return false;
-            if (!int.TryParse(this._installer.ProductInfo[productID, _propertyVersionMajor], out actualMajorVersion)) return false;
-            if (!int.TryParse(this._installer.ProductInfo[productID, _propertyVersionMinor], out actualMinorVersion)) return false;
+            if (!int.TryParse(this._installer.get_ProductInfo(productID, _propertyVersionMajor), out actualMajorVersion)) return false;
+            if (!int.TryParse(this._installer.get_ProductInfo(productID, _propertyVersionMinor), out actualMinorVersion)) return false;
             if (actualMajorVersion < minimalMajorVersion) return false;
             if (actualMajorVersion == minimalMajorVersion && actualMinorVersion < minimalMinorVersion) return false;
 

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Collections.Generic;
 using talnerex.SPS.DataLayer;
 using talnerex.SPS.DataLayer.Command;
-using talnerex.SPS.DataLayer.Selections.Attributes;
 using talnerex.SPS.Instrumentation;
 using talnerex.SPS.Utility;
-using Valnonex.BizLogic.Common.ClassConnectionHelpers;
 using Valnonex.BizLogic.Common.UserProfile;
 using talnerex.SPS.DataLayer.DataReader;
 using talnerex.SPS.DataLayer.Transaction;
@@ -112,14 +110,14 @@ namespace Valnonex.BizLogic.Common.Journal
                     ,'{2}' AS OriginalSolutionHtml
                     ,T(SPSCommonClassBase).UsedInType AS UsedInType
                     ,T(SPSCommonClassBase).TypeID AS TypeID
-                    ,'{4}' AS SolutionParams".Format(
+                    ,{4} AS SolutionParams".Format(
                                               entry.EntryType,
                                               (entry.Creator == null || entry.Creator == Guid.Empty)
                                                   ? "NULL"
                                                   : "'{0}'".Format(entry.Creator),
                                               comments,
                                               (entry.Comments ?? string.Empty).ConvertHtmlToPlainText().Replace("'", "''"),
-                                              entry.Parameters.Count > 0 ? entry.Parameters.Serialize().Replace("'", "''") : "NULL"),
+                                              entry.Parameters.Count > 0 ? "'{0}'".Format(entry.Parameters.Serialize().Replace("'", "''")) : "NULL"),
                                           whereExpression
                 );
         }
@@ -165,14 +163,14 @@ namespace Valnonex.BizLogic.Common.Journal
 ,'{2}' AS OriginalSolutionHtml
 ,UsedInType AS UsedInType
 ,TypeID AS TypeID
-,'{4}' AS SolutionParams".Format(
+,{4} AS SolutionParams".Format(
                                               entry.EntryType,
                                               (entry.Creator == null || entry.Creator == Guid.Empty)
                                                   ? "NULL"
                                                   : "'{0}'".Format(entry.Creator),
                                               comments,
                                               (entry.Comments ?? string.Empty).ConvertHtmlToPlainText().Replace("'", "''"),
-                                              entry.Parameters.Count > 0 ? entry.Parameters.Serialize().Replace("'", "''") : "NULL"),
+                                              entry.Parameters.Count > 0 ? "'{0}'".Format(entry.Parameters.Serialize().Replace("'", "''")) : "NULL"),
                                           "[Expression-ObjectID] = '{0}'".Format(entry.ObjectId)
                 );
         }

@@ -1,7 +1,6 @@
 using System;
 using talnerex.SPS.DataLayer;
 using talnerex.SPS.DataLayer.Schema;
-using talnerex.SPS.DataLayer.Schema.Extensions;
 
 namespace Valnonex.BizLogic.Common.Merge
 {

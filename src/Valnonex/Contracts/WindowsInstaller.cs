@@ -1,0 +1,22 @@
+namespace Valnonex.Contracts.Platform.WindowsInstaller
+{
+	/// <summary>
+	/// The Windows Installer INSTALLSTATE values of a product.
+	/// </summary>
+	public enum ProductInstallState
+	{
+		INSTALLSTATE_NOTUSED = -7,
+		INSTALLSTATE_BADCONFIG = -6,
+		INSTALLSTATE_INCOMPLETE = -5,
+		INSTALLSTATE_SOURCEABSENT = -4,
+		INSTALLSTATE_MOREDATA = -3,
+		INSTALLSTATE_INVALIDARG = -2,
+		INSTALLSTATE_UNKNOWN = -1,
+		INSTALLSTATE_BROKEN = 0,
+		INSTALLSTATE_ADVERTISED = 1,
+		INSTALLSTATE_ABSENT = 2,
+		INSTALLSTATE_LOCAL = 3,
+		INSTALLSTATE_SOURCE = 4,
+		INSTALLSTATE_DEFAULT = 5
+	}
+}
