@@ -25,7 +25,13 @@ namespace Valnonex.BizLogic.Common.Tests
                 new NpgsqlCommand($"drop database if exists {name}", connection).ExecuteNonQuery();
                 new NpgsqlCommand($"create database {name} template valnonex", connection).ExecuteNonQuery();
             }
+            Sql("insert into SPSSystemCultureClassBase (ID, Name) values ('{0}', 'en-US')", English);
         }
+
+        /// <summary>
+        /// The default culture of the settings.
+        /// </summary>
+        protected static readonly Guid English = Guid.NewGuid();
 
         protected static void Sql(string sql, params object[] args) => DataLayerHelper.ExecuteNonQuery(string.Format(sql, args));
 

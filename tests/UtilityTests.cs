@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Reflection;
 using System.Web;
 using Valnonex.BizLogic.Common.UserProfile;
 using Valnonex.BizLogic.Common.Utility;
@@ -39,6 +40,8 @@ namespace Valnonex.BizLogic.Common.Tests
             var trace = new TraceContext(new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null)));
             var view = new UserViewHelper(trace, "[{0}]");
 
+            // UserHelper keeps the display expression once it has read one; start as a new process would.
+            typeof(UserHelper).GetField("_displayExpression", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Sql("update SPSSchemaType set DisplayExpression = null where Name = 'SPSUserType'");
             Assert.Equal("ann", UserHelper.GetCurrentUserName());
 
