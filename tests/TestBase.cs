@@ -31,7 +31,8 @@ namespace Valnonex.BizLogic.Common.Tests
                 select SPSDefineAttribute('TestTicket', a.name, a.type, a.sqltype, a.name || ' label', a.ref, a.key) from (values
                     ('Title', 1, 'text', null, null), ('Number', 2, 'int', null, null), ('Impact', 2, 'int', 'TestImpact', 'Value'),
                     ('Owner', 1, 'uuid', 'SPSUserClassBase', null), ('Amount', 7, 'numeric', null, null), ('DueDate', 4, 'timestamp', null, null),
-                    ('Done', 3, 'int', null, null), ('Hours', 5, 'float8', null, null), ('Attachment', 8, 'bytea', null, null)) as a(name, type, sqltype, ref, key);
+                    ('Done', 3, 'int', null, null), ('Hours', 5, 'float8', null, null), ('Attachment', 8, 'bytea', null, null),
+                    ('TimeStamp', 2, 'int', null, null)) as a(name, type, sqltype, ref, key);
                 select SPSDefineClass(gen_random_uuid(), 'TestTicketItem', 0, 'Item', 'Note');
                 select SPSDefineAttribute('TestTicketItem', 'Note', 1, 'text', 'Note label');
                 insert into SPSSchemaType values ('{1}', 'TestTicketType', 'concat(''#'', Number, '' '', Title)', '{0}', 'Number');
