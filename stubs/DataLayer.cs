@@ -298,7 +298,7 @@ namespace talnerex.SPS.DataLayer
 	{
 		private readonly string _className;
 		private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-		private readonly List<string> _changed = new List<string>();
+		private readonly HashSet<string> _changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		private bool _stored;
 
 		internal SPSFragment(string className, Guid id, DataRow row)
@@ -318,7 +318,7 @@ namespace talnerex.SPS.DataLayer
 			set
 			{
 				_values[name] = value ?? DBNull.Value;
-				if (!_changed.Contains(name, StringComparer.OrdinalIgnoreCase)) _changed.Add(name);
+				_changed.Add(name);
 			}
 		}
 
