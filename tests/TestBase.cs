@@ -10,7 +10,7 @@ using Xunit;
 namespace Valnonex.BizLogic.Common.Tests
 {
     /// <summary>
-    /// Gives the tests a fresh database, copied from the one that stubs/pg-start creates.
+    /// Gives the tests a fresh database, copied from the untouched schema database that stubs/pg-start creates.
     /// </summary>
     public abstract class TestBase
     {
@@ -23,7 +23,7 @@ namespace Valnonex.BizLogic.Common.Tests
             {
                 connection.Open();
                 new NpgsqlCommand($"drop database if exists {name}", connection).ExecuteNonQuery();
-                new NpgsqlCommand($"create database {name} template valnonex", connection).ExecuteNonQuery();
+                new NpgsqlCommand($"create database {name} template valnonex_schema", connection).ExecuteNonQuery();
             }
             Sql("insert into SPSSystemCultureClassBase (ID, Name) values ('{0}', 'en-US')", English);
             Sql(@"select SPSDefineClass(gen_random_uuid(), 'TestImpact', 1, 'Impact', 'concat(DisplayString, ''!'')');
