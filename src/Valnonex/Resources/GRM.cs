@@ -1,6 +1,7 @@
 namespace Valnonex.Resources
 {
 	using System;
+	using System.Collections.Concurrent;
 	using System.Reflection;
 	using System.Resources;
 
@@ -9,9 +10,11 @@ namespace Valnonex.Resources
 	/// </summary>
 	public static class GRM
 	{
+		private static readonly ConcurrentDictionary<Assembly, ResourceManager> _managers = new ConcurrentDictionary<Assembly, ResourceManager>();
+
 		public static string GetString(Assembly assembly, string key)
 		{
-			return new ResourceManager(assembly.GetName().Name + ".Resources", assembly).GetString(key);
+			return _managers.GetOrAdd(assembly, a => new ResourceManager(a.GetName().Name + ".Resources", a)).GetString(key);
 		}
 
 		public static string GetString(Type type, string key)
