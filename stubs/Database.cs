@@ -77,7 +77,7 @@ namespace talnerex.SPS.DataLayer
 			if (className != null) text = Relations(text, className, "t");
 			text = Regex.Replace(text, @"\[([^\]]+)\]", m => "\"" + m.Groups[1].Value.ToLowerInvariant() + "\"");
 			text = Regex.Replace(text, @"^\s*;\s*with\b", "with recursive", RegexOptions.IgnoreCase);
-			text = Regex.Replace(text, @"\bGetDate\(\)", "localtimestamp", RegexOptions.IgnoreCase);
+			text = Regex.Replace(text, @"\bGetUTCDate\(\)", "(now() at time zone 'utc')", RegexOptions.IgnoreCase);
 			return Regex.Replace(text, "\u0001(\\d+)\u0002", m => literals[int.Parse(m.Groups[1].Value)]);
 		}
 

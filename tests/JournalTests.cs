@@ -88,6 +88,7 @@ namespace Valnonex.BizLogic.Common.Tests
             {
                 var read = JournalManager.GetObjectEntries(ticket.ObjectId).Single();
                 Assert.Equal(new object[] { "It's moved", "Jo Bauer", first.Id }, new object[] { read.Comments, read.CreatorName, ((JournalEntryDataObjectParameter)read.Parameters.Single()).FragmentIds[0] });
+                Assert.InRange(read.CreatedDate.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
             }
             Assert.Throws<ArgumentNullException>(() => JournalManager.MultipleEntriesInsert(entry, TicketClass, ""));
         }
@@ -104,6 +105,7 @@ namespace Valnonex.BizLogic.Common.Tests
 
             var read = JournalManager.GetObjectEntries(first.ObjectId).Single();
             Assert.Equal(new object[] { "one", Creator.Id, 0 }, new object[] { read.Comments, read.Creator, read.Parameters.Count });
+            Assert.InRange(read.CreatedDate.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
             Assert.Equal(second.Id, ((JournalEntryDataObjectParameter)JournalManager.GetObjectEntries(second.ObjectId).Single().Parameters[0]).FragmentIds[0]);
             Assert.Throws<ArgumentException>(() => JournalManager.MultipleDistinctEntriesInsert(new JournalEntry[0]));
             Assert.Throws<InvalidOperationException>(() => JournalManager.GetMultipleDistinctEntriesInsertCommand(new[] { Entry(first.ObjectId, "a"), Entry(Guid.Empty, "b") }));

@@ -104,7 +104,7 @@ namespace Valnonex.BizLogic.Common.Journal
                                           classId,
                                           @"
                     {0} AS ActivityAction
-                    ,GetDate() AS CreatedDate
+                    ,GetUTCDate() AS CreatedDate
                     ,{1} AS Creator
                     ,'{3}' AS OriginalSolution
                     ,'{2}' AS OriginalSolutionHtml
@@ -157,7 +157,7 @@ namespace Valnonex.BizLogic.Common.Journal
                                           classId,
                                           @"
 {0} AS ActivityAction
-,GetDate() AS CreatedDate
+,GetUTCDate() AS CreatedDate
 ,{1} AS Creator
 ,'{3}' AS OriginalSolution
 ,'{2}' AS OriginalSolutionHtml
