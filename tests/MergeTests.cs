@@ -85,6 +85,13 @@ namespace Valnonex.BizLogic.Common.Tests
                     items["DueDate"].NewValueDisplay, items["Done"].OldValueDisplay, items["Done"].NewValueDisplay, items["Hours"].NewValueDisplay });
             Assert.False(items.ContainsKey("TimeStamp"));
             Assert.Equal((removed, true), (items[""].FragmentID, items[""].IsMultiFragment));
+
+            var original = Load(ticket.ObjectId);
+            Assert.Throws<InvalidOperationException>(() => MergeHelper.ApplyChanges(original, items.Values));
+            title.UseOldValue = true;
+            items["Done"].UseNewValue = true;
+            MergeHelper.ApplyChanges(original, items.Values);
+            Assert.Equal(new object[] { "Theirs", 1 }, new[] { original["TestTicket"]["Title"], original["TestTicket"]["Done"] });
         }
 
         [Fact]

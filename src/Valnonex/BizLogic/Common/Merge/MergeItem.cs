@@ -37,7 +37,7 @@ namespace Valnonex.BizLogic.Common.Merge
             this._isConflict = isConflict;
             this._oldValueDisplay = oldValueDisplay;
             this._newValueDisplay = newValueDisplay;
-            this._useNewValue = true;
+            this._useNewValue = isConflict ? (bool?)null : true;
         }
 
         public Guid ClassID
