@@ -23,12 +23,12 @@ namespace Valnonex.BizLogic.Common.Merge
 
             foreach (var mergeItem in mergeItems)
             {
-                var classExists = mergeItem.IsMultiFragment ? originalObject[mergeItem.ClassName, mergeItem.FragmentID] : originalObject[mergeItem.ClassName];
-                if (classExists != null)
+                var existingFragment = mergeItem.IsMultiFragment ? originalObject[mergeItem.ClassName, mergeItem.FragmentID] : originalObject[mergeItem.ClassName];
+                if (existingFragment != null)
                 {
                     if (string.IsNullOrEmpty(mergeItem.AttributeName))
                     {
-                        classExists.Delete();
+                        existingFragment.Delete();
                     }
                     else
                     {
@@ -37,7 +37,7 @@ namespace Valnonex.BizLogic.Common.Merge
                             throw new InvalidOperationException($"Conflict is not resolved for {mergeItem.ClassName}.{mergeItem.AttributeName}");
                         }
 
-                        classExists[mergeItem.AttributeName] = mergeItem.UseNewValue ? mergeItem.NewValue ?? DBNull.Value : mergeItem.OldValue ?? DBNull.Value;
+                        existingFragment[mergeItem.AttributeName] = mergeItem.UseNewValue ? mergeItem.NewValue ?? DBNull.Value : mergeItem.OldValue ?? DBNull.Value;
                     }
                 }
                 else if (mergeItem.IsMultiFragment || SPSDataEngineSchemaReader.ClassCardinalityUsedInType(mergeItem.ClassID, originalObject.TypeID) == Cardinality.MultiFragment)
@@ -145,11 +145,11 @@ namespace Valnonex.BizLogic.Common.Merge
                     {
                         AttributeChanges changes = classChanges.Changes[attribute];
                         SPSReaderAttribute readerAtt = SPSDataEngineSchemaReader.ClassGetReaderAttribute(className, attribute);
-                        string cultureInfo = readerAtt.CultureInfo();
+                        string attributeDisplayName = readerAtt.CultureInfo();
                         object dbValue = dbFragment != null ? dbFragment[attribute] : null;
                         bool isConflict = dbValue != null && !((dbValue == null && changes.OldValue == null) || (dbValue != null && dbValue.Equals(changes.OldValue))) && !((dbValue == null && changes.NewValue == null) || (dbValue != null && dbValue.Equals(changes.NewValue)));
 
-                        retItems.Add(new MergeItem(classID, className, classDisplayName, classChanges.FragmentID, isMultiFragment, readerAtt.AttributeValueType, attribute, cultureInfo, dbValue, changes.NewValue, isConflict, GetValueDisplayString(readerAtt, dbFragment, dbValue), GetValueDisplayString(readerAtt, sessionFragment, changes.NewValue)));
+                        retItems.Add(new MergeItem(classID, className, classDisplayName, classChanges.FragmentID, isMultiFragment, readerAtt.AttributeValueType, attribute, attributeDisplayName, dbValue, changes.NewValue, isConflict, GetValueDisplayString(readerAtt, dbFragment, dbValue), GetValueDisplayString(readerAtt, sessionFragment, changes.NewValue)));
                     }
                     break;
             }
