@@ -36,7 +36,7 @@ namespace Valnonex.BizLogic.Common.Journal
         public void InitializeRelatedParameterValues()
         {
             var toQuery = new Dictionary<Guid, IList<Guid>>();
-            var retVal = new Dictionary<Guid, ObjectDescriptor>();
+            var descriptors = new Dictionary<Guid, ObjectDescriptor>();
 
             foreach (var entry in Items)
             {
@@ -73,24 +73,24 @@ namespace Valnonex.BizLogic.Common.Journal
             foreach (var queryInfo in toQuery)
             {
                 var classId = queryInfo.Key;
-                var index = queryInfo.Value;
+                var ids = queryInfo.Value;
 
                 var data = FragmentRequestBase.SimpleLoad(
-                    classId, $"ID, {SPSDataEngineSchemaReader.ClassGetMetaInfo(classId, "DisplayExpression")} As DisplayString, [Expression-ObjectID] As ObjID, T(SPSCommonClassBase).TypeID as TypeID", AsqlHelper.BuildInCondition("ID", index));
+                    classId, $"ID, {SPSDataEngineSchemaReader.ClassGetMetaInfo(classId, "DisplayExpression")} As DisplayString, [Expression-ObjectID] As ObjID, T(SPSCommonClassBase).TypeID as TypeID", AsqlHelper.BuildInCondition("ID", ids));
 
                 foreach (DataRow row in data.Rows)
                 {
                     Guid id = (Guid)row["ID"];
-                    if (!retVal.ContainsKey(id))
+                    if (!descriptors.ContainsKey(id))
                     {
-                        retVal.Add(id, new ObjectDescriptor((Guid)row["TypeID"], (Guid)row["ObjID"], row["DisplayString"].ToString()));
+                        descriptors.Add(id, new ObjectDescriptor((Guid)row["TypeID"], (Guid)row["ObjID"], row["DisplayString"].ToString()));
                     }
                 }
             }
             // Initialize Descriptors
             foreach (var entry in Items)
             {
-                entry.ObjectDescriptors = retVal;
+                entry.ObjectDescriptors = descriptors;
             }
         }
     }

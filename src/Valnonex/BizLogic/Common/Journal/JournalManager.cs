@@ -325,8 +325,8 @@ namespace Valnonex.BizLogic.Common.Journal
 
             if (entries.Count > 0 & isExportMode)
             {
-                var displayString = SPSDataEngineSchemaReader.TypeGetMetaInfo(entries[0].ObjectTypeId, "DisplayExpression");
-                var displayValue = ConvertHelper.ParseString(ObjectReader.GetValue(entries[0].ObjectTypeId, entries[0].ObjectId, displayString), string.Empty);
+                var displayExpression = SPSDataEngineSchemaReader.TypeGetMetaInfo(entries[0].ObjectTypeId, "DisplayExpression");
+                var displayValue = ConvertHelper.ParseString(ObjectReader.GetValue(entries[0].ObjectTypeId, entries[0].ObjectId, displayExpression), string.Empty);
                 entries.DisplayString = displayValue;
                 
                 var objectType = SPSDataEngineSchemaReader.ObjectTypes.FromId(entries[0].ObjectTypeId);
