@@ -143,9 +143,9 @@ namespace Valnonex.BizLogic.Common.UserProfile
 				switch (Gender)
 				{
 					case (int)GenderType.Female:
-						return "/WM/Images/Uploads/ContactPhotos/EmptyUserFemale.png";
+						return UserProfileManager.DefaultFemaleUserPhoto;
 				}
-				return "/WM/Images/Uploads/ContactPhotos/EmptyUserMale.png";
+				return UserProfileManager.DefaultMaleUserPhoto;
 			}
 		}
 
@@ -313,7 +313,7 @@ namespace Valnonex.BizLogic.Common.UserProfile
 
 				if (fragment.IsEmpty)
 				{
-					var e = new UserProfile
+					var defaultProfile = new UserProfile
 					{
 						UserID = userId,
 #pragma warning disable 618
@@ -323,10 +323,10 @@ namespace Valnonex.BizLogic.Common.UserProfile
 						Position = string.Empty,
 						MailAddress = string.Empty
 					};
-					e.PhotoUrl = e.DefaultPhotoUrl;
+					defaultProfile.PhotoUrl = defaultProfile.DefaultPhotoUrl;
 
 					transaction.Complete();
-					return e;
+					return defaultProfile;
 				}
 
 				var result = Deserialize(fragment);

@@ -18,7 +18,7 @@ namespace Valnonex.BizLogic.Common.UserProfile
 
         private UserProfileManager()
         {
-            UserProfiles = new ConcurrentDictionary<Guid, Valnonex.BizLogic.Common.UserProfile.UserProfile>();
+            UserProfiles = new ConcurrentDictionary<Guid, UserProfile>();
         }
 
         public static UserProfileManager Instance => Singleton.Value;
@@ -29,7 +29,7 @@ namespace Valnonex.BizLogic.Common.UserProfile
 
         public static string GetUserPhotoUrl(string photo, int gender) =>
             string.IsNullOrWhiteSpace(photo)
-                ? gender == 2 ? DefaultFemaleUserPhoto : DefaultMaleUserPhoto
+                ? gender == (int)GenderType.Female ? DefaultFemaleUserPhoto : DefaultMaleUserPhoto
                 : !photo.StartsWith("/WM", StringComparison.InvariantCultureIgnoreCase) &&
                   !photo.StartsWith("api/filestorage", StringComparison.InvariantCultureIgnoreCase) &&
                   !photo.StartsWith("/sps/forms/attachmenthandler.ashx?", StringComparison.InvariantCultureIgnoreCase) ? "/WM/Images/" + photo : photo;
@@ -56,8 +56,7 @@ namespace Valnonex.BizLogic.Common.UserProfile
             {
                 userId = CurrentUserId;
             }
-            UserProfile userProfile = UserProfiles[userId] = UserProfile.Load(userId);
-            return userProfile;
+            return UserProfiles[userId] = UserProfile.Load(userId);
         }
 
         public UserProfile SaveUserProfile(Guid userId = default(Guid))
@@ -157,8 +156,7 @@ namespace Valnonex.BizLogic.Common.UserProfile
             if (instance == null)
             {
                 instance = new UserProfileManager();
-                const CacheItemPriority itemPriority = CacheItemPriority.NotRemovable;
-                HttpRuntime.Cache.Insert("UserProfileManager", instance, null, Cache.NoAbsoluteExpiration, Cache.NoSlidingExpiration, itemPriority, null);
+                HttpRuntime.Cache.Insert("UserProfileManager", instance, null, Cache.NoAbsoluteExpiration, Cache.NoSlidingExpiration, CacheItemPriority.NotRemovable, null);
             }
             return instance;
         }
