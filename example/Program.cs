@@ -13,7 +13,7 @@ using Pickups = Valnonex.BizLogic.Common.PickupHelper.PickupHelper;
 namespace Valnonex.Example
 {
     /// <summary>
-    /// Does a host program's part: makes a user in a location, signs it in, and calls the library's jobs.
+    /// Does a host program's part: makes a user in a location, signs it in, and calls the library.
     /// </summary>
     public static class Program
     {
